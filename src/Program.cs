@@ -67,8 +67,8 @@ namespace preinstall
                 }
 
                 // When no folder was found, oldPath is empty and this checks "\LiveReception.exe"
-                // on the current drive's root.
-                if (File.Exists(oldPath + "\\LiveReception.exe"))
+                // on the current drive's root. Without a backup to put back, nothing is touched.
+                if (File.Exists(oldPath + "\\LiveReception.exe") && File.Exists(oldPath + "\\LiveReception.exe.bak"))
                 {
                     Console.Write("卸载中，请不要关闭该窗口…\n");
 
@@ -93,8 +93,7 @@ namespace preinstall
 
                     System.Threading.Thread.Sleep(2000); 
                     // Ten delete attempts a second apart give a killed process time to release the
-                    // file; failures are ignored, so File.Move throws if the file still exists or
-                    // the .bak is absent.
+                    // file; if it is still there after them, the uninstall fails and the .bak stays.
                     for (int i = 10; i > 0; i--)
                     {
                         try
@@ -106,6 +105,12 @@ namespace preinstall
 
                         }
                         System.Threading.Thread.Sleep(1000);
+                    }
+
+                    if (File.Exists(oldPath + "\\LiveReception.exe"))
+                    {
+                        Console.Write("卸载失败，无法删除 " + oldPath + "\\LiveReception.exe\n");
+                        System.Environment.Exit(1);
                     }
 
                     File.Move(oldPath + "\\LiveReception.exe.bak", oldPath + "\\LiveReception.exe");
